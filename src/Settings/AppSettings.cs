@@ -1,0 +1,5 @@
+namespace ZalvaNex.WindowsClient.Settings;
+
+class AppSettings {
+    public string? ApiUrl { get; set; }
+}

@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+
+namespace ZalvaNex.WindowsClient.Views;
+
+public partial class TopicItemView : UserControl {
+    public TopicItemView() {
+        InitializeComponent();
+    }
+}
