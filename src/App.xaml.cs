@@ -6,6 +6,7 @@ using Microsoft.Extensions.Options;
 using ZalvaNex.WindowsClient.ApiClients;
 using ZalvaNex.WindowsClient.Services;
 using ZalvaNex.WindowsClient.Settings;
+using ZalvaNex.WindowsClient.ViewModels;
 using System;
 using System.Threading;
 using System.Windows;

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using ZalvaNex.Common;
+using ZalvaNex.WindowsClient.ViewModels;
 
 namespace ZalvaNex.WindowsClient;
 

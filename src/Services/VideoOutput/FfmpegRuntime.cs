@@ -1,4 +1,5 @@
 using FFmpeg.AutoGen;
+using System.IO;
 using System.Runtime.InteropServices;
 
 namespace ZalvaNex.WindowsClient.Services.VideoOutput;

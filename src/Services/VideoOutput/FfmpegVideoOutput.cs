@@ -2,6 +2,9 @@ using FFmpeg.AutoGen;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Vortice.Direct3D11;
+using ID3D11Device = Vortice.Direct3D11.ID3D11Device;
+using ID3D11DeviceContext = Vortice.Direct3D11.ID3D11DeviceContext;
+using ID3D11Texture2D = Vortice.Direct3D11.ID3D11Texture2D;
 
 namespace ZalvaNex.WindowsClient.Services.VideoOutput;
 
