@@ -105,6 +105,7 @@ namespace ZalvaNex.WindowsClient
                 return;
             }
 
+            DesktopActivationService.RegisterUrlScheme();
             var activation = Services.GetRequiredService<DesktopActivationService>();
             activation.TopicRequested += () =>
             {
