@@ -424,3 +424,18 @@ internal static class Direct3D11WinRtInterop
     nint GetInterface(in Guid iid);
   }
 }
+
+internal static class Direct3D11Interop
+{
+  [DllImport("d3d11.dll", ExactSpelling = true)]
+  private static extern int CreateDirect3D11DeviceFromDXGIDevice(nint dxgiDevice, out nint graphicsDevice);
+
+  /// <summary>Wraps the Direct3D 11 device as the WinRT device that capture frame pools take.</summary>
+  public static IDirect3DDevice CreateDirect3DDevice(ID3D11Device device)
+  {
+    using var dxgi = device.QueryInterface<IDXGIDevice>();
+    Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out var abi));
+    try { return MarshalInterface<IDirect3DDevice>.FromAbi(abi); }
+    finally { Marshal.Release(abi); }
+  }
+}
