@@ -12,7 +12,6 @@ namespace ZalvaNex.WindowsClient.Models;
 public sealed class CaptureWindowGroup(string key, Action<CaptureWindowGroup, bool> selectionChanged)
     : INotifyPropertyChanged {
     private bool _isSelected;
-    private ImageSource? _inactiveSource;
 
     public string Key { get; } = key;
     public string ProcessName { get; private set; } = "";
@@ -40,7 +39,6 @@ public sealed class CaptureWindowGroup(string key, Action<CaptureWindowGroup, bo
         Titles = windows.Select(w => w.Title).ToList();
         Icon = windows.Select(w => w.Icon).FirstOrDefault(icon => icon is not null);
         HasWindows = true;
-        _inactiveSource = null;
         _isSelected = selected;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
     }
@@ -50,9 +48,7 @@ public sealed class CaptureWindowGroup(string key, Action<CaptureWindowGroup, bo
         ProcessName = Path.GetFileNameWithoutExtension(path);
         ExecutablePath = path;
         Titles = [];
-        if (icon is null || !ReferenceEquals(icon, _inactiveSource))
-            Icon = icon is null ? null : WindowIconService.ToGrayscale(icon);
-        _inactiveSource = icon;
+        Icon = icon is null ? null : WindowIconService.ToGrayscale(icon);
         HasWindows = false;
         _isSelected = true;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));

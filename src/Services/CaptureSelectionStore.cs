@@ -28,7 +28,7 @@ public sealed class CaptureSelectionStore {
     /// <summary>A blank path (a window whose executable is unknown) is never stored.</summary>
     public void SetSelected(string path, bool selected) {
         if (string.IsNullOrWhiteSpace(path) || !(selected ? _paths.Add(path) : _paths.Remove(path))) return;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_file))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
         File.WriteAllText(_file, JsonSerializer.Serialize(_paths));
     }
 }

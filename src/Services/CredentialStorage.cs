@@ -6,7 +6,7 @@ namespace ZalvaNex.WindowsClient.Services;
 
 /// <summary>Keeps each value in its own file under %LOCALAPPDATA%\ZalvaNex, readable by the current Windows user only.</summary>
 public sealed class CredentialStorage : ICredentialStorage {
-    private static readonly string Directory = Path.Combine(
+    private static readonly string Folder = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalvaNex");
 
     public string? GetValue(string key) {
@@ -17,12 +17,12 @@ public sealed class CredentialStorage : ICredentialStorage {
     }
 
     public void SaveValue(string key, string value) {
-        System.IO.Directory.CreateDirectory(Directory);
+        Directory.CreateDirectory(Folder);
         File.WriteAllBytes(GetPath(key),
             ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
     }
 
     public void DeleteValue(string key) => File.Delete(GetPath(key));
 
-    private static string GetPath(string key) => Path.Combine(Directory, key + ".dat");
+    private static string GetPath(string key) => Path.Combine(Folder, key + ".dat");
 }

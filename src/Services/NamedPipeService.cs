@@ -32,7 +32,6 @@ public sealed class NamedPipeService : IDisposable {
                 continue; // The sender went away before it finished.
             }
 
-            if (string.IsNullOrWhiteSpace(url)) continue;
             if (context is null) UrlReceived?.Invoke(url);
             else context.Post(_ => UrlReceived?.Invoke(url), null);
         }

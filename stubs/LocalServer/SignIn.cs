@@ -39,8 +39,7 @@ public sealed class SignIn(string clientId, UserModel user) {
                 ["response_types_supported"] = new[] { "code" },
                 ["subject_types_supported"] = new[] { "public" },
                 ["id_token_signing_alg_values_supported"] = new[] { "RS256" },
-                ["code_challenge_methods_supported"] = new[] { "S256" },
-                ["scopes_supported"] = new[] { "openid", "profile", "email", "offline_access" }
+                ["code_challenge_methods_supported"] = new[] { "S256" }
             });
         });
 
@@ -89,10 +88,10 @@ public sealed class SignIn(string clientId, UserModel user) {
             }
         });
 
-        app.MapGet("/v2/logout", (string? returnTo) => {
+        app.MapGet("/v2/logout", (string returnTo) => {
             foreach (var token in _refreshTokens.Where(t => t.Value == user.Nickname)) _refreshTokens.TryRemove(token);
             foreach (var token in _accessTokens.Where(t => t.Value.Nickname == user.Nickname)) _accessTokens.TryRemove(token);
-            return string.IsNullOrEmpty(returnTo) ? Results.Text("Signed out.") : Results.Redirect(returnTo);
+            return Results.Redirect(returnTo);
         });
     }
 

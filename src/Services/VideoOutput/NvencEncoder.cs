@@ -82,8 +82,6 @@ internal sealed unsafe class NvencEncoder : IDisposable
         _codec->pix_fmt = AVPixelFormat.AV_PIX_FMT_D3D11;
         _codec->hw_frames_ctx = av_buffer_ref(_framesContext);
         _codec->bit_rate = _options.Bitrate;
-        _codec->rc_max_rate = _options.Bitrate;
-        _codec->rc_buffer_size = _options.Bitrate;
         _codec->gop_size = _fps * 2;
         _codec->max_b_frames = 0;
         _codec->flags |= AV_CODEC_FLAG_GLOBAL_HEADER;
