@@ -128,8 +128,10 @@ public partial class MainWindow : Window
         _capture?.SetWindows(SelectedWindows());
     }
 
-    private void Capture_Failed(object? sender, Exception error)
+    private async void Capture_Failed(object? sender, Exception error)
     {
+        await _capture!.StopVideoOutputAsync();
+        UpdateStreamButtons();
         MessageBox.Show(this, error.Message, "Capture stopped", MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
