@@ -132,7 +132,15 @@ namespace ZalvaNex.WindowsClient
             }
 
             var authService = Services.GetRequiredService<IAuthService>();
-            await authService.Initialize();
+            try
+            {
+                await authService.Initialize();
+            }
+            catch (Exception)
+            {
+                // Offline or during a token-server outage the stored session can't be restored;
+                // the login window below offers sign-in instead.
+            }
 
             if (!authService.IsLoggedIn())
             {

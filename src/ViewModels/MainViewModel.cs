@@ -85,6 +85,7 @@ public class MainViewModel : INotifyPropertyChanged
         // A busy call returns quietly here, whereas CreateTopicAsync throws in the same situation.
         if (IsLoadingTopics || IsCreatingTopic) return;
         IsLoadingTopics = true;
+        var previousStatus = TopicsStatus;
         TopicsStatus = "Loading topics…";
         OnPropertyChanged(nameof(IsLoadingTopics));
         OnPropertyChanged(nameof(TopicsStatus));
@@ -127,7 +128,8 @@ public class MainViewModel : INotifyPropertyChanged
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            // A cancelled refresh leaves the current topics as they are.
+            // A cancelled refresh leaves the current topics and their status as they are.
+            TopicsStatus = previousStatus;
         }
         catch (Exception)
         {
