@@ -23,7 +23,7 @@ public partial class NewTopicWindow : Window {
         var hasValidLength = TopicTitleRules.HasValidLength(TopicName.Text);
         CreateButton.IsEnabled = !_creating && hasValidLength;
         if (ErrorText is null) return;
-        ErrorText.Text = "Topic name must be between 3 and 200 characters.";
+        ErrorText.Text = TopicTitleRules.LengthError;
         ErrorText.Visibility = TopicName.Text.Length > 0 && !hasValidLength
             ? Visibility.Visible : Visibility.Collapsed;
     }

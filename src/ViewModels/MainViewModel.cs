@@ -154,7 +154,7 @@ public class MainViewModel : INotifyPropertyChanged
         // The title is checked as given, before the busy check. The trimmed form is what gets
         // sent.
         if (!TopicTitleRules.HasValidLength(title))
-            throw new ArgumentException("Topic name must be between 3 and 200 characters.", nameof(title));
+            throw new ArgumentException(TopicTitleRules.LengthError, nameof(title));
         // Throws rather than returning, so the caller can tell the user why nothing happened.
         if (IsLoadingTopics || IsCreatingTopic) throw new InvalidOperationException("Topics are busy. Please try again.");
 
