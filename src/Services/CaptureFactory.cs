@@ -29,8 +29,7 @@ public sealed class CaptureFactory : IDisposable {
     public SelectiveCaptureVortice CreateForPrimaryMonitor(Window owner) {
         var monitorWidth = GetSystemMetrics(0); // SM_CXSCREEN
         var monitorHeight = GetSystemMetrics(1); // SM_CYSCREEN
-        var dispatcher = owner.Dispatcher;
-        return new SelectiveCaptureVortice(_d3dDevice, monitorWidth, monitorHeight, dispatcher);
+        return new SelectiveCaptureVortice(_d3dDevice, monitorWidth, monitorHeight, owner.Dispatcher);
     }
 
     public void Dispose() {

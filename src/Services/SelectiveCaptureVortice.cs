@@ -165,11 +165,11 @@ public sealed class SelectiveCaptureVortice : IDisposable
     CompositionHelper.CreateCompositionSurfaceForSwapChain(compositor, _outputSwapChain ?? throw new InvalidOperationException("Capture is not initialized."));
 
   /// <summary>Gets the current output texture for preview or tests. Stop the capture loop first.</summary>
-  public Vortice.Direct3D11.ID3D11Texture2D GetTexture()
+  public ID3D11Texture2D GetTexture()
   {
     _dispatcher.VerifyAccess();
     if (_renderTask is { IsCompleted: false }) throw new InvalidOperationException("Await StopAsync before reading the output texture.");
-    return _outputSwapChain!.GetBuffer<Vortice.Direct3D11.ID3D11Texture2D>(0);
+    return _outputSwapChain!.GetBuffer<ID3D11Texture2D>(0);
   }
 
   private void RenderLoop(CancellationToken token, int generation)
@@ -413,7 +413,7 @@ internal static class Direct3D11WinRtInterop
 {
   public static ID3D11Texture2D CreateTexture2DFromSurface(IDirect3DSurface surface)
   {
-    var access = ((object)surface).As<IDirect3DDxgiInterfaceAccess>();
+    var access = surface.As<IDirect3DDxgiInterfaceAccess>();
     Guid guid = typeof(ID3D11Texture2D).GUID;
     return new ID3D11Texture2D(access.GetInterface(in guid));
   }

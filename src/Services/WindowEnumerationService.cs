@@ -125,11 +125,11 @@ public static class WindowEnumerationService
                     if (string.IsNullOrWhiteSpace(title))
                         return true;
                     GetWindowThreadProcessId(hWnd, out var processId);
-                    String processName;
+                    string processName;
                     try
                     {
                         using var process =
-                            System.Diagnostics.Process.GetProcessById((Int32)processId);
+                            System.Diagnostics.Process.GetProcessById((int)processId);
                         processName = process.ProcessName;
                     }
                     catch
@@ -158,7 +158,7 @@ public static class WindowEnumerationService
                 IntPtr.Zero))
         {
             throw new System.ComponentModel.Win32Exception(
-                System.Runtime.InteropServices.Marshal.GetLastWin32Error());
+                Marshal.GetLastWin32Error());
         }
 
         return result;

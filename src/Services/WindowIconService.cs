@@ -54,7 +54,7 @@ internal static class WindowIconService
         var visual = new DrawingVisual();
         using (var ctx = visual.RenderOpen())
             ctx.DrawImage(icon, new Rect(0, 0, 32, 32));
-        var source = new RenderTargetBitmap(32, 32, dpi, dpi, System.Windows.Media.PixelFormats.Pbgra32);
+        var source = new RenderTargetBitmap(32, 32, dpi, dpi, PixelFormats.Pbgra32);
         source.Render(visual);
         var pixels = new byte[32 * 32 * 4];
         source.CopyPixels(pixels, 32 * 4, 0);
@@ -64,7 +64,7 @@ internal static class WindowIconService
             pixels[i] = pixels[i + 1] = pixels[i + 2] = value;
         }
         var output = BitmapSource.Create(32, 32, dpi, dpi,
-            System.Windows.Media.PixelFormats.Pbgra32, null, pixels, 32 * 4);
+            PixelFormats.Pbgra32, null, pixels, 32 * 4);
         output.Freeze();
         return output;
     }

@@ -66,7 +66,7 @@ internal sealed unsafe partial class FfmpegMuxer : IDisposable
             data.CopyTo(new Span<byte>(packet->data, data.Length));
             packet->pts = packet->dts = time;
             if (keyFrame)
-                packet->flags |= ffmpeg.AV_PKT_FLAG_KEY;
+                packet->flags |= AV_PKT_FLAG_KEY;
             Write(packet, new AVRational { num = 1, den = 10_000_000 }, duration);
         }
         finally
