@@ -245,13 +245,13 @@ internal sealed partial class MediaFoundationOutput : IVideoOutput
 
     private string DescribeTransforms(IMFSinkWriter writer, int stream)
     {
-        using var drain = writer.QueryInterface<IMFSinkWriterEx>();
+        using var writerEx = writer.QueryInterface<IMFSinkWriterEx>();
         var names = new List<string>();
         for (var index = 0; index < 8; index++)
         {
             IMFTransform transform;
             Guid category;
-            try { drain.GetTransformForStream(stream, index, out category, out transform); }
+            try { writerEx.GetTransformForStream(stream, index, out category, out transform); }
             catch (SharpGenException) { break; }
             using (transform)
             {
@@ -278,10 +278,10 @@ internal sealed partial class MediaFoundationOutput : IVideoOutput
 
     private static byte[] ReadSequenceHeader(IMFSinkWriter writer, int stream)
     {
-        using var drain = writer.QueryInterface<IMFSinkWriterEx>();
+        using var writerEx = writer.QueryInterface<IMFSinkWriterEx>();
         for (var index = 0; index < 8; index++)
         {
-            drain.GetTransformForStream(stream, index,
+            writerEx.GetTransformForStream(stream, index,
                 out var category, out var transform);
             using (transform)
             {
